@@ -208,7 +208,8 @@ static class ClientRepair {
  public static int Run(string root, bool checkOnly = false) {
   // This setting is process-wide and limits every later connection to TLS 1.2.
   System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-  return Repair(root, new Uri(Feed), Download, checkOnly);
+  // The RepairFeed setting in Updater.exe.config replaces the built-in feed. Without it, Feed is used.
+  return Repair(root, new Uri(System.Configuration.ConfigurationManager.AppSettings["RepairFeed"] ?? Feed), Download, checkOnly);
  }
  internal static int Repair(string root, Uri feed, Action<Uri, System.IO.Stream, long> transfer, bool checkOnly = false) {
   // The HTTPS check is done here as well, so callers passing their own feed URI are also held to
