@@ -147,7 +147,7 @@ static class NativeUpdate {
  private static int RepairCommand(string[] args) {
   // A message box is shown only for no arguments, --repair and --repair-worker. The --repair-check
   // and --repair-start modes report through exit codes only.
-  bool silentCheck = args.Length == 0 || args[0] == "--repair" || args[0] == "--repair-worker";
+  bool showMessageBox = args.Length == 0 || args[0] == "--repair" || args[0] == "--repair-worker";
   try {
    string root = Installation();
    if (args.Length == 0 || (args.Length == 1 && args[0] == "--repair")) { ClientRepair.Run(root); return 0; }
@@ -162,7 +162,7 @@ static class NativeUpdate {
    if (!WaitForClient(System.IO.Path.Combine(root, ClientName), pid)) throw new TimeoutException("ZENVIZA Orbit did not close in time. No files were replaced.");
    ClientRepair.Run(root); return 0;
   }
-  catch (Exception exception) { if (silentCheck) MessageBox.Show(exception.Message, "ZENVIZA Orbit Updater", MessageBoxButtons.OK, MessageBoxIcon.Warning); return 11; }
+  catch (Exception exception) { if (showMessageBox) MessageBox.Show(exception.Message, "ZENVIZA Orbit Updater", MessageBoxButtons.OK, MessageBoxIcon.Warning); return 11; }
  }
  [STAThread] static int Main(string[] args) {
   Application.EnableVisualStyles();
