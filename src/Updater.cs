@@ -152,7 +152,7 @@ static class NativeUpdate {
    string root = Installation();
    if (args.Length == 0 || (args.Length == 1 && args[0] == "--repair")) { ClientRepair.Run(root); return 0; }
    // The build argument must equal the built-in build string. Otherwise the call fails with 11.
-   if (args.Length < 2 || args[1] != "0.9.0.18") return 11;
+   if (args.Length < 2 || args[1] != ClientRepair.Build) return 11;
    // Returns 0 when nothing needs repair and 10 when files differ.
    if (args.Length == 2 && args[0] == "--repair-check") return ClientRepair.Run(root, true) == 0 ? 0 : 10;
    int pid;
@@ -199,7 +199,7 @@ internal sealed class RepairFile { public string path { get; set; } public long 
 static class ClientRepair {
  internal const string Build = "0.9.0.18";
  private const string Feed = "https://203.0.113.10/download/ZENVIZAOrbitNVH/repair/" + Build + "/";
- private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 131072 };
+ private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = ManifestLimit };
  private static readonly Regex AllowedPath = new Regex(@"\A(?:ZENVIZA Orbit\.exe|[A-Za-z0-9_.-]+\.(?:dll|pak|bin|dat|json)|locales/[A-Za-z0-9_-]+\.pak|swiftshader/[A-Za-z0-9_-]+\.dll|resources/(?:app\.asar|plugins/(?:pepflashplayer\.dll|libpepflashplayer\.so)))\z", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
  private static readonly Regex ValidHash = new Regex(@"\A[a-f0-9]{64}\z", RegexOptions.CultureInvariant);
  private const int ManifestLimit = 128 * 1024;
