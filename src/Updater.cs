@@ -52,7 +52,7 @@ static class NativeUpdate {
   Version next, current;
   // Only a strictly newer version on the "nvh" channel is accepted, with a size from 1 byte to 64
   // MiB. The hash must be lowercase hex, because it is later compared against lowercase output.
-  if (release.channel != "nvh" || !Version.TryParse(release.version, out next) || !Version.TryParse(installed, out current) || next <= current || release.bytes < 1 || release.bytes > MaxBytes || !System.Text.RegularExpressions.Regex.IsMatch(release.sha256, "^[a-f0-9]{64}$")) throw new InvalidOperationException("This update is not valid for this version.");
+  if (release.channel != "nvh" || !Version.TryParse(release.version, out next) || !Version.TryParse(installed, out current) || next <= current || release.bytes < 1 || release.bytes > MaxBytes || !Regex.IsMatch(release.sha256, "^[a-f0-9]{64}$")) throw new InvalidOperationException("This update is not valid for this version.");
   byte[] archive = new byte[release.bytes];
   using (var fileStream = System.IO.File.OpenRead(System.IO.Path.Combine(stage, "app.asar"))) {
    if (fileStream.Length != archive.Length) throw new InvalidOperationException("The update size is incorrect.");
@@ -127,7 +127,7 @@ static class NativeUpdate {
    // The probe file is deleted on close, so a successful check leaves nothing behind.
    using (new System.IO.FileStream(probe, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None, 4096, System.IO.FileOptions.DeleteOnClose)) { }
    return true;
-  } catch (System.UnauthorizedAccessException) { return false; }
+  } catch (UnauthorizedAccessException) { return false; }
  }
  private static int StartRepair(string root, int pid) {
   string self = Assembly.GetExecutingAssembly().Location;
@@ -249,8 +249,8 @@ static class ClientRepair {
     Change item = changes[index];
     // Names based on the index keep staged files and backups apart, even when manifest paths
     // differ only in case.
-    item.Staged = System.IO.Path.Combine(work, index.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".download");
-    item.Original = System.IO.Path.Combine(work, index.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".original");
+    item.Staged = System.IO.Path.Combine(work, index.ToString(CultureInfo.InvariantCulture) + ".download");
+    item.Original = System.IO.Path.Combine(work, index.ToString(CultureInfo.InvariantCulture) + ".original");
     // Each path segment is escaped separately, and the slashes are kept as separators.
     string relative = "files/" + string.Join("/", Array.ConvertAll(item.File.path.Split('/'), Uri.EscapeDataString));
     using (var output = new System.IO.FileStream(item.Staged, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None)) {
@@ -288,8 +288,7 @@ static class ClientRepair {
     // After a complete rollback, the original failure is rethrown.
     throw;
    }
-   int applied = changes.FindAll(change => change.Applied).Count;
-   return applied;
+   return changes.FindAll(change => change.Applied).Count;
   } finally {
    if (success) {
     foreach (Change item in changes) { if (item.Staged != null) System.IO.File.Delete(item.Staged); if (item.Original != null) System.IO.File.Delete(item.Original); }
